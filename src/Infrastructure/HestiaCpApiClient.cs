@@ -235,7 +235,7 @@ internal sealed class HestiaCpApiClient : IHestiaCpApi
 
         // The number is passed alongside the parsed code so the failure message can quote it as
         // the panel sent it.
-        return Classify(command, code.Value.Code, code.Value.Number);
+        return Classify(command, code.Value.Code, code.Value.Raw);
     }
 
     /// <summary>
@@ -364,7 +364,7 @@ internal sealed class HestiaCpApiClient : IHestiaCpApi
             fields.Add(new KeyValuePair<string, string>($"{ArgumentFieldPrefix}{index + 1}", arguments[index]));
         }
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, HestiaCpAddress.ApiUri(server))
+        using var request = new HttpRequestMessage(HttpMethod.Post, Application.HestiaCpAddress.ApiUri(server))
         {
             Content = new FormUrlEncodedContent(fields)
         };
