@@ -26,13 +26,13 @@ var commands = new Dictionary<string, (int Needs, Func<string[], (int Code, obje
 {
     ["v-add-user"] = (4, a => users.ContainsKey(a[0]) ? (Exists, null)
         : !packages.ContainsKey(a[3]) ? (NotExist, null)
-        : Done(() => users[a[0]] = new User(a[1], a[2], a[3], a.ElementAtOrDefault(4) ?? ""))),
+        : (Set(() => users[a[0]] = new User(a[1], a[2], a[3], a.ElementAtOrDefault(4) ?? "")), null)),
     ["v-add-domain"] = (2, a => !users.TryGetValue(a[0], out var user) ? (NotExist, null)
         : users.Values.Any(u => u.Domains.ContainsKey(a[1])) ? (Exists, null)
         : a.Length > 2 && !ips.ContainsKey(a[2]) ? (NotExist, null)
         : a.Length > 2 && ips[a[2]]["STATUS"] == "dedicated" && ips[a[2]]["OWNER"] != a[0] ? (InUse, null)
         : user.Domains.Count >= (int.TryParse(packages[user.Package]["WEB_DOMAINS"], out var most) ? most : int.MaxValue) ? (Limit, null)
-        : Done(() => user.Domains[a[1]] = new Site(a.Length > 2 ? a[2] : ips.Keys.First()))),
+        : (Set(() => user.Domains[a[1]] = new Site(a.Length > 2 ? a[2] : ips.Keys.First())), null)),
     ["v-suspend-user"] = (1, a => Change(a[0], user => user.Suspended ? Suspended : Set(() => user.Suspended = true))),
     ["v-unsuspend-user"] = (1, a => Change(a[0], user => !user.Suspended ? Unsuspended : Set(() => user.Suspended = false))),
     ["v-delete-user"] = (1, a => Change(a[0], _ => Set(() => users.Remove(a[0])))),
@@ -78,12 +78,6 @@ app.MapPost("/api/", (HttpRequest request) =>
 });
 
 app.Run();
-
-(int, object?) Done(Action action)
-{
-    action();
-    return (Ok, null);
-}
 
 int Set(Action action)
 {

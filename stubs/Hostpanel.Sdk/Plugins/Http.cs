@@ -18,9 +18,9 @@ public sealed class PluginHttpException(PluginHttpFault fault, Exception? inner 
 /// <summary>Sends requests and reads answers within a time limit kept on the given clock.</summary>
 public sealed class PluginHttp(TimeProvider time)
 {
-    public async Task<HttpResponseMessage> SendAsync(HttpClient client, HttpRequestMessage request, TimeSpan timeout,
+    public Task<HttpResponseMessage> SendAsync(HttpClient client, HttpRequestMessage request, TimeSpan timeout,
         CancellationToken ct) =>
-        await WithinAsync(timeout, ct, token => client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token));
+        WithinAsync(timeout, ct, token => client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token));
 
     /// <summary>Reads the whole body, failing with <see cref="PluginHttpFault.ResponseTooLarge"/> past <paramref name="maxBytes"/>.</summary>
     public Task<byte[]> ReadBoundedAsync(HttpResponseMessage response, int maxBytes, TimeSpan timeout, CancellationToken ct) =>
