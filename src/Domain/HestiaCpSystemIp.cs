@@ -9,7 +9,7 @@ namespace Renrelia.Hostpanel.Plugins.HestiaCp.Domain;
 /// What Hestia stores as the address.
 /// </param>
 /// <param name="Owner">
-/// The user the address belongs to.
+/// The user the address belongs to, or <c>null</c> when Hestia names none.
 /// </param>
 /// <param name="IsDedicated">
 /// Whether it is dedicated to its owner rather than shared.
@@ -20,7 +20,7 @@ namespace Renrelia.Hostpanel.Plugins.HestiaCp.Domain;
 /// </param>
 public sealed record HestiaCpSystemIp(
     string Address,
-    string Owner,
+    string? Owner,
     bool IsDedicated,
     string? NatAddress)
 {

@@ -8,7 +8,7 @@ namespace Renrelia.Hostpanel.Plugins.HestiaCp.Domain;
 /// unreported figure or no ceiling.
 /// </remarks>
 /// <param name="Name">The account login.</param>
-/// <param name="Package">The assigned plan by name.</param>
+/// <param name="Package">The assigned plan by name; <c>null</c> when the row names none.</param>
 /// <param name="IsSuspended">Whether the account is suspended.</param>
 /// <param name="IsAdministrator">Whether this is the platform's own administrator account.</param>
 /// <param name="DiskUsedBytes">Disk consumed, in bytes; <c>null</c> when the row does not report it.</param>
@@ -24,7 +24,7 @@ namespace Renrelia.Hostpanel.Plugins.HestiaCp.Domain;
 /// <param name="Shell">The login shell; <c>null</c> for an account without a shell.</param>
 public sealed record HestiaCpUser(
     string Name,
-    string Package,
+    string? Package,
     bool IsSuspended,
     bool IsAdministrator,
     long? DiskUsedBytes,
