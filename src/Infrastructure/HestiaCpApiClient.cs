@@ -110,7 +110,7 @@ internal sealed class HestiaCpApiClient : IHestiaCpApi
     {
         // The trailing "json" asks the panel for its JSON form instead of a return code.
         var listed = await QueryAsync<Dictionary<string, HestiaCpUserWire>>(server, HestiaCpCommand.ListUser,
-            [userName, "json"], ct);
+            [userName, HestiaCpCommandNames.JsonFormat], ct);
         if (!listed.TryGet(out var answer))
         {
             return HestiaCpReply<HestiaCpUser>.Failure(listed.Code);
@@ -128,7 +128,7 @@ internal sealed class HestiaCpApiClient : IHestiaCpApi
         CancellationToken ct)
     {
         var listed = await QueryAsync<Dictionary<string, HestiaCpUserWire>>(server, HestiaCpCommand.ListUsers,
-            ["json"], ct);
+            [HestiaCpCommandNames.JsonFormat], ct);
         if (!listed.TryGet(out var answer))
         {
             return HestiaCpReply<IReadOnlyList<HestiaCpUser>>.Failure(listed.Code);
@@ -145,7 +145,7 @@ internal sealed class HestiaCpApiClient : IHestiaCpApi
         string userName, CancellationToken ct)
     {
         var listed = await QueryAsync<Dictionary<string, JsonElement>>(server, HestiaCpCommand.ListWebDomains,
-            [userName, "json"], ct);
+            [userName, HestiaCpCommandNames.JsonFormat], ct);
         // Only the keys are kept, so each domain's details are not read into any type.
         return KeysOf(listed);
     }
@@ -154,7 +154,7 @@ internal sealed class HestiaCpApiClient : IHestiaCpApi
         CancellationToken ct)
     {
         var listed = await QueryAsync<Dictionary<string, HestiaCpPackageWire>>(server, HestiaCpCommand.ListUserPackages,
-            ["json"], ct);
+            [HestiaCpCommandNames.JsonFormat], ct);
         if (!listed.TryGet(out var answer))
         {
             return HestiaCpReply<IReadOnlyList<HestiaCpPackage>>.Failure(listed.Code);
@@ -169,7 +169,7 @@ internal sealed class HestiaCpApiClient : IHestiaCpApi
     public async Task<HestiaCpReply<string>> GetVersionAsync(PanelServerConnection server, CancellationToken ct)
     {
         var listed = await QueryAsync<Dictionary<string, HestiaCpSysConfigWire>>(server, HestiaCpCommand.ListSysConfig,
-            ["json"], ct);
+            [HestiaCpCommandNames.JsonFormat], ct);
         // The first non-blank version among the entries is returned. When none has one, the result
         // is an empty string with Success, not a Failure.
         return !listed.TryGet(out var answer)
@@ -183,7 +183,7 @@ internal sealed class HestiaCpApiClient : IHestiaCpApi
         CancellationToken ct)
     {
         var listed = await QueryAsync<Dictionary<string, HestiaCpSystemIpWire>>(server, HestiaCpCommand.ListSysIps,
-            ["json"], ct);
+            [HestiaCpCommandNames.JsonFormat], ct);
         if (!listed.TryGet(out var answer))
         {
             return HestiaCpReply<IReadOnlyList<HestiaCpSystemIp>>.Failure(listed.Code);
@@ -199,7 +199,7 @@ internal sealed class HestiaCpApiClient : IHestiaCpApi
     public async Task<HestiaCpReply<IReadOnlyList<string>>> ListShellsAsync(PanelServerConnection server, CancellationToken ct)
     {
         // The answer is a bare JSON array of shell names, not a dictionary keyed by name.
-        var listed = await QueryAsync<List<string>>(server, HestiaCpCommand.ListSysShells, ["json"], ct);
+        var listed = await QueryAsync<List<string>>(server, HestiaCpCommand.ListSysShells, [HestiaCpCommandNames.JsonFormat], ct);
         return listed.TryGet(out var answer)
             ? HestiaCpReply<IReadOnlyList<string>>.Success(answer)
             : HestiaCpReply<IReadOnlyList<string>>.Failure(listed.Code);
