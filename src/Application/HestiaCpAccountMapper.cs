@@ -21,7 +21,7 @@ internal static class HestiaCpAccountMapper
     public static PanelAccount ToAccount(HestiaCpUser user, string controlPanelUrl)
     {
         // Suspension is the only state read here, so every account that is not suspended reports
-        // as Active. A HestiaCP status with no counterpart in PanelPanelAccountStatus never
+        // as Active. A HestiaCP status with no counterpart in PanelAccountStatus never
         // reaches this mapping, because the record carries only the flag.
         var status = user.IsSuspended ? PanelAccountStatus.Suspended : PanelAccountStatus.Active;
         // HestiaCpUser holds no email, so the identity always goes out without one. The plan name
